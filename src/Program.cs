@@ -157,7 +157,7 @@ namespace SmartFactoryLauncher
             token = null;
             string channel = PickChannel("auto", out string tried);
             if (channel == null)
-                return "无法连接服务器：" + tried + " 均无响应。";
+                return "无法连接服务器：" + tried + " 无响应。";
             try
             {
                 var req = (HttpWebRequest)WebRequest.Create(AdminUrl(channel) + "login");
@@ -197,7 +197,7 @@ namespace SmartFactoryLauncher
         {
             string channel = PickChannel(Config.DefaultMode, out string tried);
             if (channel == null)
-                return "无法连接：" + tried + " 均无响应。";
+                return "无法连接：" + tried + " 无响应。";
 
             string url = AdminUrl(channel);
             string dir = ZoomProfile.GetAppProfileDir();
