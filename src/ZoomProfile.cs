@@ -172,8 +172,8 @@ namespace SmartFactoryLauncher
             DateTime epoch = new DateTime(1601, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             // TotalMilliseconds × 1000 is microseconds since the epoch above. For example, 1.5 ms
             // elapsed gives "1500".
-            long ms = (long)((DateTime.UtcNow - epoch).TotalMilliseconds * 1000);
-            return ms.ToString();
+            long micros = (long)((DateTime.UtcNow - epoch).TotalMilliseconds * 1000);
+            return micros.ToString();
         }
     }
 }
