@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 
 namespace SmartFactoryLauncher
